@@ -102,10 +102,10 @@ sealed class NativeTray : IDisposable {
     }
     if (snapshot.Account.Email != lastWalletAccount || !snapshot.Account.SignedIn) { lastWallet = null; seenNotifications = null; }
     var notice = NotificationsDto.Toast(seenNotifications, snapshot, out var notifications);
-    if (notice is not null && icon.Visible) { icon.BalloonTipTitle = notice.Value.Title; icon.BalloonTipText = notice.Value.Message; icon.BalloonTipIcon = ToolTipIcon.Error; icon.ShowBalloonTip(6000); }
+    if (notice is not null && icon.Visible) { icon.BalloonTipTitle = notice.Value.Title; icon.BalloonTipText = notice.Value.Body; icon.BalloonTipIcon = ToolTipIcon.Error; icon.ShowBalloonTip(6000); }
     seenNotifications = snapshot.Account.SignedIn && snapshot.Notifications is not null ? notifications : seenNotifications;
     notice = WalletDto.Toast(lastWallet, snapshot);
-    if (notice is not null && icon.Visible) { icon.BalloonTipTitle = notice.Value.Title; icon.BalloonTipText = notice.Value.Message; icon.BalloonTipIcon = ToolTipIcon.Warning; icon.ShowBalloonTip(6000); }
+    if (notice is not null && icon.Visible) { icon.BalloonTipTitle = notice.Value.Title; icon.BalloonTipText = notice.Value.Body; icon.BalloonTipIcon = ToolTipIcon.Warning; icon.ShowBalloonTip(6000); }
     lastWallet = WalletDto.Remember(snapshot, snapshot.Account.Email);
     lastWalletAccount = snapshot.Account.SignedIn ? snapshot.Account.Email : null;
     var redirectMessage = ModelRedirectDto.BalloonText(snapshot, ref lastRedirectId);

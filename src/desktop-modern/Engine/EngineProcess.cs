@@ -97,6 +97,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
   internal static async Task<EngineProcess> StartAsync(ProcessStartInfo start, CancellationToken cancellationToken, RuntimeLease? lease = null) {
     var child = Process.Start(start) ?? throw new InvalidOperationException("SolriVo could not start its desktop helper.");
     var client = new EngineProcess(child) { runtimeLease = lease };
+    lease?.Bind(child);
     try {
       var ready = Task.WhenAny(client.ready.Task, client.exited.Task);
       using var timer = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -108,7 +109,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
         await client.DisposeAsync().ConfigureAwait(false);
         throw new TimeoutException("SolriVo could not start its desktop helper in time.");
       }
-      if (completed == client.exited.Task || !await client.ready.Task.ConfigureAwait(false)) {
+      if (completed == client.exited.Task || !client.ready.Task.IsCompletedSuccessfully) {
         await Task.Delay(100, CancellationToken.None).ConfigureAwait(false);
         var stderr = client.StderrTail;
         if (stderr.Length > 0) {
@@ -116,7 +117,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
             try {
               using var document = JsonDocument.Parse(line);
               if (document.RootElement.TryGetProperty("event", out var eventName) && eventName.GetString() == "startupFailure" && document.RootElement.TryGetProperty("message", out var message)) {
-                client.StartupError = SafeText(message, "", 500, "");
+                client.StartupError = SafeText(document.RootElement, "message", 500, "");
                 break;
               }
             } catch (JsonException) {

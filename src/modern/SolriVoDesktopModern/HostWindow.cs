@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -164,8 +165,7 @@ internal sealed class HostWindow : Window
 
             await PrepareWebViewAsync();
             connectionTriggers = new ConnectionTriggers(
-                delegate { Dispatcher.BeginInvoke(new Action(RequestHealthCheck)); },
-                delegate { return Task.CompletedTask; });
+                delegate { Dispatcher.BeginInvoke(new Action(RequestHealthCheck)); });
             NavigateRenderer();
         }
         catch (Exception error)
@@ -195,7 +195,7 @@ internal sealed class HostWindow : Window
         {
             _ = Dispatcher.BeginInvoke(new Action(delegate { Post(new { version = 1, type = "operation", operation }); }));
         };
-        process.HelperFailed += delegate(string _)
+        process.HelperFailed += delegate
         {
             _ = Dispatcher.BeginInvoke(new Action(delegate
             {
@@ -361,7 +361,7 @@ internal sealed class HostWindow : Window
         string requestId = string.Empty;
         try
         {
-            BridgeRequest request = BridgeCodec.DecodeRequest(args.WebMessageAsJson);
+            BridgeRequest request = BridgePolicy.Parse(args.Source, args.WebMessageAsJson);
             requestId = request.RequestId;
             if (request.Operation is "update.check" or "update.download" or "update.install")
             {
