@@ -8,13 +8,14 @@ using System.Text.Json.Nodes;
 using SolriVo.Engine;
 
 string? fixtureRoot = null, numericOutput = null;
-bool stdio = false;
+bool stdio = false, maintenance = false;
 for (int index = 0; index < args.Length; index++)
 {
     switch (args[index])
     {
         case "--stdio": stdio = true; break;
-        case "--uninstall-maintenance" or "--update-relaunch": break;
+        case "--uninstall-maintenance": maintenance = true; break;
+        case "--update-relaunch": break;
         case "--fixture-root" when index + 1 < args.Length: fixtureRoot = args[++index]; break;
         case "--diagnostic-numeric-output" when index + 1 < args.Length: numericOutput = args[++index]; break;
         default: return Fail("Unsupported helper option: " + args[index]);
@@ -23,9 +24,10 @@ for (int index = 0; index < args.Length; index++)
 if (!stdio) return Fail("The helper runs only with --stdio.");
 
 string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA") is { Length: > 0 } local ? local : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-var engine = new Engine(Path.Combine(localAppData, "SolriVo", "DesktopModern", "engine-state.json"), fixtureRoot is not null, numericOutput, Console.Out);
+var engine = new Engine(Path.Combine(localAppData, "SolriVo", "DesktopModern", "engine-state.json"), fixtureRoot is not null, maintenance, numericOutput, Console.Out);
 engine.Start();
-while (Console.ReadLine() is { } line) engine.Handle(line);
+// Uninstall maintenance ends with its quit; otherwise the host closes stdin.
+while (Console.ReadLine() is { } line && engine.Handle(line)) { }
 engine.Close();
 return 0;
 
@@ -40,7 +42,7 @@ namespace SolriVo.Engine
     sealed class EngineError(string code, string message) : Exception(message) { public string Code { get; } = code; }
 
     /// <summary>The helper's state and its answers to the host's requests.</summary>
-    sealed class Engine(string statePath, bool fixture, string? numericOutput, TextWriter output)
+    sealed class Engine(string statePath, bool fixture, bool maintenance, string? numericOutput, TextWriter output)
     {
         static readonly string[] Models = ["solrivo-auto", "gpt-6-luna", "gpt-6.1-sol"];
         static readonly string[] SettingNames = ["showChatGPTAccount", "theme", "tray", "notifications", "skipQuitWarning", "connectAutomatically", "startWithWindows", "earlyChannel"];
@@ -87,22 +89,24 @@ namespace SolriVo.Engine
             }
         }
 
-        public void Handle(string line)
+        /// <summary>Answers one request line; false once the helper should exit.</summary>
+        public bool Handle(string line)
         {
-            string id = "";
+            string id = "", op = "";
             JsonObject reply;
             try
             {
                 var request = JsonNode.Parse(line)?.AsObject() ?? throw new EngineError("invalid_request", "The request is empty.");
                 id = request["id"]?.GetValue<string>() ?? "";
                 if (request["version"]?.GetValue<int>() != 1) throw new EngineError("unsupported_version", "This request version is not supported.");
-                lock (gate) reply = new JsonObject { ["version"] = 1, ["requestId"] = id, ["result"] = Run(request["op"]?.GetValue<string>() ?? "", request["payload"] as JsonObject ?? []) };
+                lock (gate) reply = new JsonObject { ["version"] = 1, ["requestId"] = id, ["result"] = Run(op = request["op"]?.GetValue<string>() ?? "", request["payload"] as JsonObject ?? []) };
             }
             catch (Exception exception) when (exception is EngineError or JsonException or InvalidOperationException or FormatException)
             {
                 reply = new JsonObject { ["version"] = 1, ["requestId"] = id, ["error"] = new JsonObject { ["code"] = (exception as EngineError)?.Code ?? "invalid_request", ["message"] = exception.Message } };
             }
             lock (gate) Write(reply);
+            return !(maintenance && op == "app.quit" && reply["result"] is not null);
         }
 
         JsonObject Run(string op, JsonObject payload)

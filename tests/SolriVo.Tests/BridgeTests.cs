@@ -101,6 +101,11 @@ public class BridgeTests
     public void EmbeddedUiAnswersOnlyItsOwnOrigin()
     {
         var ui = new EmbeddedUi();
+        Assert.True(ui.TryGet("https://app.solrivo.local/index.html", out var page));
+        Assert.Equal("text/html; charset=utf-8", page.Mime);
+        Assert.Contains("<script src=\"app.js\"", System.Text.Encoding.UTF8.GetString(page.Bytes));
+        Assert.True(ui.TryGet("https://app.solrivo.local/app.js", out var script));
+        Assert.Equal("text/javascript; charset=utf-8", script.Mime);
         foreach (var uri in new[]
         {
             "https://other.local/index.html", "http://app.solrivo.local/index.html", "https://app.solrivo.local:444/index.html",

@@ -87,5 +87,9 @@ public class EngineProcessTests
         Assert.False(File.Exists(again));
         Assert.Throws<InvalidDataException>(() => EngineProcess.InstallExtracted(Temp(RandomNumberGenerator.GetBytes(1000)), destination, SHA256.HashData(RandomNumberGenerator.GetBytes(8))));
         Assert.False(File.Exists(destination));
+
+        // The app carries the helper it extracts: a Windows executable.
+        using var bundled = typeof(EngineProcess).Assembly.GetManifestResourceStream("SolriVo.Engine.exe")!;
+        Assert.Equal("MZ"u8.ToArray(), new BinaryReader(bundled).ReadBytes(2));
     }
 }

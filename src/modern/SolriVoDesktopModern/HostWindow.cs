@@ -363,9 +363,15 @@ internal sealed class HostWindow : Window
         {
             BridgeRequest request = BridgePolicy.Parse(args.Source, args.WebMessageAsJson);
             requestId = request.RequestId;
-            if (request.Operation is "update.check" or "update.download" or "update.install")
+            if (request.Operation is "update.status" or "update.check" or "update.download" or "update.install")
             {
                 Reply(requestId, await RunUpdateAsync(request.Operation));
+                return;
+            }
+            if (request.Operation == "app.install")
+            {
+                DesktopInstaller.OfferInstallFromApp(options);
+                Reply(requestId, JsonSerializer.SerializeToElement(new { accepted = true }));
                 return;
             }
             if (request.Operation == "diagnostics.export")
@@ -400,6 +406,8 @@ internal sealed class HostWindow : Window
                 await TryQuitAsync(requestId: requestId);
                 return;
             }
+            if (request.Operation == "settings.save" && request.Payload.TryGetProperty("earlyChannel", out JsonElement early))
+                ApplyEarlyChannelChoice(early.GetBoolean());
             JsonElement result = await engine.SendAsync(
                 request.Operation,
                 request.Payload,
@@ -859,7 +867,7 @@ internal sealed class HostWindow : Window
             {
                 if (requestId is not null)
                     Reply(requestId, finalState);
-                else
+                if (closeApp && (requestId is null || !options.Smoke))
                     _ = FinishQuitAfterAcknowledgmentAsync();
             }
             else if (requestId is not null)
@@ -1367,7 +1375,7 @@ internal sealed class HostWindow : Window
             if (!signedInSnapshot.GetProperty("account").GetProperty("signedIn").GetBoolean())
                 throw new InvalidOperationException("The synthetic signed-in account fixture did not load.");
             fixtureOperations.Add("snapshot");
-            await SendRendererSmokeRequestAsync("settings.save", new { alwaysShowAllModels = false });
+            await SendRendererSmokeRequestAsync("settings.save", new { theme = "system" });
             fixtureOperations.Add("settings.save");
             await SendRendererSmokeRequestAsync("auth.begin");
             await SendRendererSmokeRequestAsync("auth.cancel");
@@ -1375,7 +1383,7 @@ internal sealed class HostWindow : Window
             await SendRendererSmokeRequestAsync("catalog.refresh");
             await SendRendererSmokeRequestAsync("budget.refresh");
             fixtureOperations.Add("catalog.refresh/budget.refresh");
-            await SendRendererSmokeRequestAsync("catalog.preferences.save", new { visibleSlugs = new[] { "gpt-6-luna", "solrivo-auto" } });
+            await SendRendererSmokeRequestAsync("catalog.preferences.save", new { hiddenModels = new[] { "gpt-6-luna", "solrivo-auto" } });
             JsonElement preferenceSnapshot = await SendRendererSmokeRequestAsync("snapshot");
             JsonElement models = preferenceSnapshot.GetProperty("catalog").GetProperty("models");
             if (models.EnumerateArray().Any(model =>
@@ -1399,7 +1407,7 @@ internal sealed class HostWindow : Window
             string screenshotPath = Path.Combine(options.Artifacts, "renderer.png");
             using (FileStream stream = File.Create(screenshotPath))
                 await webView.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
-            JsonElement quitResult = await SendRendererSmokeRequestAsync("app.quit", new { exportDiagnostics = true, confirmed = false });
+            JsonElement quitResult = await SendRendererSmokeRequestAsync("app.quit", new { confirmed = true });
             if (!quitResult.TryGetProperty("accepted", out JsonElement accepted)
                 || accepted.ValueKind != JsonValueKind.True
                 || !quitResult.TryGetProperty("restored", out JsonElement restored)
