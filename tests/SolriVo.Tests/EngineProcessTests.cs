@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -55,7 +54,10 @@ public class EngineProcessTests
         await using var engine = await EngineProcess.StartAsync(EngineProcess.CreateStartInfo(Helper, Fixture()), CancellationToken.None);
         var failed = new TaskCompletionSource<string>();
         engine.HelperFailed += message => failed.TrySetResult(message);
-        Process.GetProcessById(engine.ProcessId).Kill();
+        // The host ends a helper left running under its folder the same way.
+        var running = EngineOrphans.Find(AppContext.BaseDirectory, "SolriVoModernEngine");
+        Assert.Contains(engine.ProcessId, running);
+        EngineOrphans.Stop(running);
         await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.True(engine.IsUnusable);
         await Assert.ThrowsAsync<InvalidOperationException>(() => engine.SendAsync("snapshot", Empty, "after-kill", CancellationToken.None));
