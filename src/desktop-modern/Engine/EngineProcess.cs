@@ -97,8 +97,8 @@ internal sealed class EngineProcess : IAsyncDisposable {
   internal static async Task<EngineProcess> StartAsync(ProcessStartInfo start, CancellationToken cancellationToken, RuntimeLease? lease = null) {
     var child = Process.Start(start) ?? throw new InvalidOperationException("SolriVo could not start its desktop helper.");
     var client = new EngineProcess(child) { runtimeLease = lease };
-    lease?.Bind(child);
     try {
+      lease?.Bind(child);
       var ready = Task.WhenAny(client.ready.Task, client.exited.Task);
       using var timer = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
       timer.CancelAfter(TimeSpan.FromSeconds(15));
