@@ -47,6 +47,7 @@ public class BridgeTests
         {
             connection = new { state = "sideways", checks = new { session = "passed", secret = "x" } },
             configuration = new { state = "applied" },
+            verifiedInference = "failed",
             clients = new object[] { new { id = "codex", name = "Codex", defaultsState = "odd" }, new { id = "other", name = "Other" } },
             plan = new { name = "  " },
             wallet = new { source = "paused", pauseReason = "wallet_empty", balance = "$0" },
@@ -58,7 +59,7 @@ public class BridgeTests
             unknown = 1
         });
         var snapshot = DesktopSnapshot.Project(json);
-        Assert.Equal(("error", "applied"), (snapshot.Connection.State, snapshot.Configuration.State));
+        Assert.Equal(("error", "applied", "not_tested"), (snapshot.Connection.State, snapshot.Configuration.State, snapshot.VerifiedInference));
         Assert.Equal(["session"], snapshot.Connection.Checks.Keys);
         Assert.Equal(("codex", "unsupported"), (Assert.Single(snapshot.Clients).Id, snapshot.Clients[0].DefaultsState));
         Assert.Null(snapshot.Plan);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -61,6 +62,28 @@ public class EngineProcessTests
         await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.True(engine.IsUnusable);
         await Assert.ThrowsAsync<InvalidOperationException>(() => engine.SendAsync("snapshot", Empty, "after-kill", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task BrokenOrVanishedHelperFailsItsRequestsAtOnce()
+    {
+        static ProcessStartInfo Helper(string script)
+        {
+            var start = new ProcessStartInfo("/bin/sh") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add("-c");
+            start.ArgumentList.Add("echo '{\"version\":1,\"event\":\"ready\",\"protocolVersion\":1}'; " + script);
+            return start;
+        }
+        // The helper ends while a request waits for its answer.
+        await using (var ended = await EngineProcess.StartAsync(Helper("read line; exit 3"), CancellationToken.None))
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ended.SendAsync("snapshot", Empty, "1", CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
+
+        // A line without its protocol version is a protocol failure.
+        var broken = await EngineProcess.StartAsync(Helper("echo '{}'; cat"), CancellationToken.None);
+        var failed = new TaskCompletionSource<string>();
+        broken.HelperFailed += message => failed.TrySetResult(message);
+        Assert.Equal("The desktop helper stopped unexpectedly. Restart SolriVo and try again.", await failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await broken.DisposeAsync();
     }
 
     [Fact]

@@ -278,7 +278,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
           completion.TrySetException(new InvalidDataException("The desktop helper reply is incomplete."));
         }
       }
-    } catch (Exception exception) when (exception is JsonException or InvalidDataException or IOException or InvalidOperationException or FormatException) {
+    } catch (Exception exception) when (exception is JsonException or InvalidDataException or IOException or InvalidOperationException or FormatException or KeyNotFoundException) {
       protocolError = "The desktop helper stopped unexpectedly. Restart SolriVo and try again.";
       failureMessage = protocolError;
       ready.TrySetException(new InvalidDataException(protocolError));
@@ -289,6 +289,9 @@ internal sealed class EngineProcess : IAsyncDisposable {
     } finally {
       if (!ready.Task.IsCompleted) {
         ready.TrySetException(new InvalidDataException("The desktop helper closed before becoming ready."));
+      }
+      foreach (var entry in pending.Values) {
+        entry.TrySetException(new InvalidOperationException("The desktop helper stopped before answering."));
       }
       if (!disposed && !expectedExit) {
         failureMessage ??= protocolError ?? "The desktop helper closed. Its recovery behavior has been allowed to finish.";

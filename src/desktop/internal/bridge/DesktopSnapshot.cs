@@ -80,7 +80,7 @@ internal sealed class DesktopSnapshot
             Fallback = wallet.Fallback,
             PauseReason = wallet.Source == "paused" && wallet.PauseReason is "wallet_empty" or "wallet_off" or "spend_limit" ? wallet.PauseReason : null
         } : null;
-        snapshot.VerifiedInference = OneOf(snapshot.VerifiedInference, "not_tested", "verified");
+        snapshot.VerifiedInference = OneOf(snapshot.VerifiedInference, "verified", "not_tested");
         if (snapshot.Probe is ProbeDto probe)
         {
             probe.Status = OneOf(probe.Status, "checking", "passed", "failed", "cancelled");
