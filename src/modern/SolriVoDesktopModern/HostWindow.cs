@@ -1177,7 +1177,7 @@ internal sealed class HostWindow : Window
         if (current.Operation is not null)
         {
             ShowNativeStatus("Another action is running", "Wait for the current SolriVo operation to finish before using the tray menu.",
-                "Open app", async () => { RestoreRenderer(); await Task.CompletedTask; }, "Keep open", RestoreRenderer);
+                "Open app", () => { RestoreRenderer(); return Task.CompletedTask; }, "Keep open", RestoreRenderer);
             return;
         }
         string prompt = "Restart Codex? Codex closes and opens again with its default settings. Open tasks in Codex may be interrupted.";
@@ -1235,7 +1235,7 @@ internal sealed class HostWindow : Window
         if (current.Operation is not null)
         {
             ShowNativeStatus("Another action is running", "Wait for the current SolriVo operation to finish before using the tray menu.",
-                "Open app", async () => { RestoreRenderer(); await Task.CompletedTask; }, "Keep open", RestoreRenderer);
+                "Open app", () => { RestoreRenderer(); return Task.CompletedTask; }, "Keep open", RestoreRenderer);
             return;
         }
         hostActionInProgress = true;
