@@ -145,7 +145,7 @@ internal static class UpdateHandoff
         if(!Guid.TryParseExact(id,"N",out _)||Environment.ProcessPath is null||!InstallPaths.Same(Environment.ProcessPath,InstallPaths.Executable))throw new IOException("Updated app identity is invalid.");
         DesktopInstaller.VerifyOwnedInstall();
         using JsonDocument marker=JsonDocument.Parse(File.ReadAllText(InstallPaths.Marker));
-        if(marker.RootElement.GetProperty("version").GetString()!="1.061")throw new IOException("The running version does not match the installed update.");
+        if(marker.RootElement.GetProperty("version").GetString()!=HostOptions.ProductVersion)throw new IOException("The running version does not match the installed update.");
         using EventWaitHandle ready=EventWaitHandle.OpenExisting(ReadyEvent(id));ready.Set();
     }
     private static void VerifyCandidate(string path,DesktopRelease release)

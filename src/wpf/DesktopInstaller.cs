@@ -168,11 +168,11 @@ internal static class DesktopInstaller
         {
             File.Copy(source, pending);
             File.Move(pending, InstallPaths.Executable, overwrite: true);
-            File.WriteAllText(InstallPaths.Marker, JsonSerializer.Serialize(new { product = "SolriVoDesktop", version = "1.061", sha256 = Hash(InstallPaths.Executable) }), new UTF8Encoding(false));
+            File.WriteAllText(InstallPaths.Marker, JsonSerializer.Serialize(new { product = "SolriVoDesktop", version = HostOptions.ProductVersion, sha256 = Hash(InstallPaths.Executable) }), new UTF8Encoding(false));
             SaveShortcut();
             using var key = Registry.CurrentUser.CreateSubKey(UninstallKey);
             key.SetValue("DisplayName", "SolriVo Desktop");
-            key.SetValue("DisplayVersion", "1.061");
+            key.SetValue("DisplayVersion", HostOptions.ProductVersion);
             key.SetValue("Publisher", "SolriVo");
             key.SetValue("InstallLocation", InstallPaths.DirectoryPath);
             key.SetValue("DisplayIcon", InstallPaths.Executable);

@@ -82,7 +82,7 @@ internal sealed class HostWindow : Window
         MinHeight = Math.Min(460, MaxHeight);
         Width = Math.Min(Width, MaxWidth);
         Height = Math.Min(Height, MaxHeight);
-        Title = "SolriVo  v1.061";
+        Title = "SolriVo  v" + HostOptions.ProductVersion;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         WindowStyle = WindowStyle.SingleBorderWindow;
         Background = Brushes.White;
@@ -447,7 +447,7 @@ internal sealed class HostWindow : Window
     private JsonElement UpdateState() => JsonSerializer.SerializeToElement(new
     {
         status = updateStatus,
-        currentVersion = "1.061",
+        currentVersion = HostOptions.ProductVersion,
         availableVersion = availableRelease?.Version,
         channel = (availableRelease != null ? availableEarly : current.Settings.EarlyChannel) ? "early" : "stable",
         availableChannel,
@@ -492,7 +492,7 @@ internal sealed class HostWindow : Window
                 availableRelease = release;
                 availableEarly = early;
                 availableChannel = updateChannel.SelectedChannel;
-                int comparison = UpdateChannel.ParseVersion(release.Version).CompareTo(UpdateChannel.ParseVersion("1.061"));
+                int comparison = UpdateChannel.ParseVersion(release.Version).CompareTo(UpdateChannel.ParseVersion(HostOptions.ProductVersion));
                 updateStatus = comparison > 0 ? "available" : comparison == 0 ? "current" : "ahead";
                 updateMessage = updateStatus == "available"
                     ? availableChannel == "early"
@@ -506,7 +506,7 @@ internal sealed class HostWindow : Window
             }
             else if (operation == "update.download")
             {
-                if (availableRelease is null || UpdateChannel.ParseVersion(availableRelease.Version) <= UpdateChannel.ParseVersion("1.061"))
+                if (availableRelease is null || UpdateChannel.ParseVersion(availableRelease.Version) <= UpdateChannel.ParseVersion(HostOptions.ProductVersion))
                     throw new InvalidDataException("Check for a newer update first.");
                 updateStatus = "downloading";
                 updateMessage = null;
@@ -611,7 +611,7 @@ internal sealed class HostWindow : Window
             : new JsonObject();
         if (document is not JsonObject root)
             throw new InvalidDataException("The desktop diagnostics payload was invalid.");
-        root["version"] = "1.061";
+        root["version"] = HostOptions.ProductVersion;
         string json = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
         SaveFileDialog dialog = new()
         {
@@ -1366,7 +1366,7 @@ internal sealed class HostWindow : Window
             }
             if (!rendered) throw new TimeoutException("The packaged renderer did not finish loading its real SolriVo and account panels.");
             await webView.CoreWebView2.ExecuteScriptAsync("document.querySelector('.footer-version')?.click()");
-            string aboutScript = "document.querySelector('[role=\"dialog\"]')?.textContent.includes(" + JsonSerializer.Serialize("v1.061") + ") === true";
+            string aboutScript = "document.querySelector('[role=\"dialog\"]')?.textContent.includes(" + JsonSerializer.Serialize("v" + HostOptions.ProductVersion) + ") === true";
             if (!await WaitForRendererAsync(aboutScript, TimeSpan.FromSeconds(5))) throw new InvalidOperationException("The packaged renderer About version does not match the host version.");
             await webView.CoreWebView2.ExecuteScriptAsync("Array.from(document.querySelectorAll('[role=\"dialog\"] button')).find((b) => b.textContent === 'Done')?.click()");
             if (!await WaitForRendererAsync("document.querySelector('[role=\"dialog\"]') === null", TimeSpan.FromSeconds(5))) throw new InvalidOperationException("The About dialog did not close.");
@@ -1425,7 +1425,7 @@ internal sealed class HostWindow : Window
             string fixtureCodex = Path.Combine(options.FixtureRoot, "codex");
             File.WriteAllText(Path.Combine(options.Artifacts, "smoke.json"), JsonSerializer.Serialize(new
             {
-                version = "1.061",
+                version = HostOptions.ProductVersion,
                 processPath = Environment.ProcessPath,
                 fileSize = new FileInfo(Environment.ProcessPath!).Length,
                 fileHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Environment.ProcessPath!))).ToLowerInvariant(),
@@ -1440,7 +1440,7 @@ internal sealed class HostWindow : Window
                 fixtureOperations,
                 helperExitCode,
                 renderedInWebView2 = rendered,
-                hostVersion = "1.061",
+                hostVersion = HostOptions.ProductVersion,
                 fixtureCodexEntries = Directory.Exists(fixtureCodex) ? Directory.GetFileSystemEntries(fixtureCodex).Length : 0,
                 snapshot
             }, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true }));
