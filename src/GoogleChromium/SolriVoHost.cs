@@ -51,6 +51,6 @@ internal sealed class HostOptions{
     internal string WebViewData=>Fixture||!Directory.Exists(LegacyWebViewData)?Path.Combine(AppDataRoot,"WebView2"):LegacyWebViewData;
     private string LegacyWebViewData=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PelvoNix","DesktopModern","WebView2");
     internal string EngineCache=>Path.Combine(AppDataRoot,"engine",ProductVersion);
-    internal string[] MutexNames{get{if(!Fixture)return["Local\\SolriVoDesktop","Local\\PelvoNixDesktopChatGPT"];
+    internal string[] MutexNames{get{if(!Fixture)return[InstanceLock.Name,InstanceLock.LegacyName];
       return ["Local\\SolriVoModernFixture-"+Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(FixtureRoot))).Substring(0,20)];}}
 }

@@ -147,7 +147,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
     }
     try {
       var bytes = JsonSerializer.SerializeToUtf8Bytes(new { version = 1, id = requestId, op = operation, payload });
-      if (bytes.Length > 1048576) {
+      if (bytes.Length > BridgePolicy.MaxHelperMessageBytes) {
         throw new BridgeRejectedException("message_size", "The desktop helper request was too large.");
       }
       await writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -376,7 +376,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
         }
         if (ch != '\r') {
           line.Append(ch);
-          if (line.Length > 1048576) {
+          if (line.Length > BridgePolicy.MaxHelperMessageBytes) {
             throw new InvalidDataException("The desktop helper message was too large.");
           }
         }
@@ -385,7 +385,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
     private string TakeLine() {
       var result = line.ToString();
       line.Clear();
-      if (Encoding.UTF8.GetByteCount(result) > 1048576) {
+      if (Encoding.UTF8.GetByteCount(result) > BridgePolicy.MaxHelperMessageBytes) {
         throw new InvalidDataException("The desktop helper message was too large.");
       }
       return result;

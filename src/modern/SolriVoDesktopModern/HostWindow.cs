@@ -353,7 +353,7 @@ internal sealed class HostWindow : Window
         if (webView?.CoreWebView2 is null || Volatile.Read(ref navigated) != 0) return;
         // Register callbacks before loading the page; WebView2 does not replay them later and
         // the bundled document may post its first bridge message before WPF proceeds.
-        webView.CoreWebView2.Navigate("https://app.solrivo.local/index.html");
+        webView.CoreWebView2.Navigate(HostOptions.RendererDocument);
     }
 
     private async Task DispatchAsync(CoreWebView2WebMessageReceivedEventArgs args)
@@ -730,7 +730,7 @@ internal sealed class HostWindow : Window
     {
         if (webView?.CoreWebView2 is null || closing) return;
         string json = JsonSerializer.Serialize(value, PublicJson.Options);
-        if (Encoding.UTF8.GetByteCount(json) > 64 * 1024)
+        if (Encoding.UTF8.GetByteCount(json) > BridgePolicy.MaxMessageBytes)
         {
             using JsonDocument document = JsonDocument.Parse(json);
             if (document.RootElement.TryGetProperty("state", out JsonElement state))
