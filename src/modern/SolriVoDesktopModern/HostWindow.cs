@@ -861,13 +861,13 @@ internal sealed class HostWindow : Window
             }
             JsonElement finalState = await BeginAppQuitAsync(requestId);
             QuitDecision finalDecision = QuitPolicy.EvaluateQuitResult(finalState);
-            bool closeApp = false;
-            bool finishAfter = false;
-            if (QuitPolicy.ApplyDecision(finalDecision, ref quitRequested, ref quitInProgress, ref closeApp, ref finishAfter))
+            bool finishQuitAfterReply = false;
+            bool ownsQuit = false;
+            if (QuitPolicy.ApplyDecision(finalDecision, ref quitRequested, ref quitInProgress, ref finishQuitAfterReply, ref ownsQuit))
             {
                 if (requestId is not null)
                     Reply(requestId, finalState);
-                if (closeApp && (requestId is null || !options.Smoke))
+                if (finishQuitAfterReply && (requestId is null || !options.Smoke))
                     _ = FinishQuitAfterAcknowledgmentAsync();
             }
             else if (requestId is not null)
@@ -880,7 +880,7 @@ internal sealed class HostWindow : Window
             quitRequested = false;
             Debug.WriteLine("SolriVo quit failed: " + error);
             if (requestId is not null)
-                ReplyError(requestId, error is PublicOperationException public_ ? public_.Code : "restore_failed", FriendlyHostFailure(error));
+                ReplyError(requestId, error is PublicOperationException publicError ? publicError.Code : "restore_failed", FriendlyHostFailure(error));
             ShowNativeStatus("Could not restore configuration", FriendlyHostFailure(error), "Retry recovery", async () => { await TryQuitAsync(); }, "Keep open", RestoreRenderer);
         }
         finally
@@ -1511,7 +1511,7 @@ internal sealed class HostWindow : Window
 
     private static string FriendlyHostFailure(Exception error)
     {
-        if (error is PublicOperationException public_) return public_.Message;
+        if (error is PublicOperationException publicError) return publicError.Message;
         if (error.InnerException is not null && error.Message.Contains("WebView", StringComparison.OrdinalIgnoreCase))
             return error.Message;
         return error switch
