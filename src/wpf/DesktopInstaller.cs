@@ -76,10 +76,7 @@ internal static class DesktopInstaller
                 var start = new ProcessStartInfo(runner) { UseShellExecute = false };
                 start.ArgumentList.Add("--uninstall-stage");
                 start.ArgumentList.Add(Environment.ProcessId.ToString());
-                var stageProcess = Process.Start(start) ?? throw new IOException("The uninstall runner could not start.");
-                using (stageProcess)
-                {
-                }
+                (Process.Start(start) ?? throw new IOException("The uninstall runner could not start.")).Dispose();
                 return true;
             }
             ExecuteStageUninstall(() =>

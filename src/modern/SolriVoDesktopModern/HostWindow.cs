@@ -150,8 +150,7 @@ internal sealed class HostWindow : Window
         try
         {
             startTime = DateTime.UtcNow;
-            EngineProcess process = await StartEngineAsync();
-            engine = process;
+            engine = await StartEngineAsync();
             if (closing) return;
             // Give the helper time to publish its verified initial state, but do not make the
             // whole app depend on that write. A busy or slow helper must not block WebView2.
@@ -274,13 +273,12 @@ internal sealed class HostWindow : Window
             TraceFixture("resource method=" + args.Request.Method + " found=" + found + " uri=" + args.Request.Uri);
             if (args.Request.Method == "GET" && found)
             {
-                CoreWebView2WebResourceResponse response = environment.CreateWebResourceResponse(
+                args.Response = environment.CreateWebResourceResponse(
                     new MemoryStream(asset.Bytes, writable: false), 200, "OK",
                     "Content-Type: " + asset.Mime + "\r\n" +
                     "Cache-Control: no-store\r\n" +
                     "X-Content-Type-Options: nosniff\r\n" +
                     "Content-Security-Policy: default-src 'self'; img-src 'self' data:; style-src 'self' 'unsafe-inline'; script-src 'self'; font-src 'self'; connect-src 'none'; object-src 'none'; frame-src 'none'; base-uri 'none'; form-action 'none'");
-                args.Response = response;
             }
             else
             {
@@ -1348,8 +1346,7 @@ internal sealed class HostWindow : Window
             Directory.CreateDirectory(options.Artifacts);
             long start = Stopwatch.GetTimestamp();
             JsonElement result = await engine.SendAsync("snapshot", JsonDocument.Parse("{}").RootElement.Clone(), "fixture-smoke", closingToken.Token);
-            DesktopSnapshot projected = DesktopSnapshot.Project(result);
-            DesktopSnapshot snapshot = FitSnapshot(projected);
+            DesktopSnapshot snapshot = FitSnapshot(DesktopSnapshot.Project(result));
             ApplySnapshotPreferences(snapshot);
             long warmStart = Stopwatch.GetTimestamp();
             await engine.SendAsync("snapshot", JsonDocument.Parse("{}").RootElement.Clone(), "fixture-warm-snapshot", closingToken.Token);
