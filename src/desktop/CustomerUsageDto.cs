@@ -73,12 +73,9 @@ internal sealed class CustomerUsageStateConverter : JsonConverter<CustomerUsageS
                 NoDuplicates(property.Value);
             }
         }
-        else
+        else if (json.ValueKind == JsonValueKind.Array)
         {
-            if (json.ValueKind == JsonValueKind.Array)
-            {
-                foreach (var child in json.EnumerateArray()) NoDuplicates(child);
-            }
+            foreach (var child in json.EnumerateArray()) NoDuplicates(child);
         }
     }
     public override CustomerUsageStateDto Read(
