@@ -51,6 +51,12 @@ public class EngineProcessTests
         start.ArgumentList.Add("--unknown");
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => EngineProcess.StartAsync(start, CancellationToken.None));
         Assert.Equal("Unsupported helper option: --unknown", refused.Message);
+        // A startup error reply on stdout is what the user is shown; a helper that never gets ready is ended and reported as late.
+        static ProcessStartInfo Shell(string script) => new("/bin/sh", ["-c", script]) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        refused = await Assert.ThrowsAsync<InvalidOperationException>(() => EngineProcess.StartAsync(Shell("echo '{\"version\":1,\"requestId\":\"startup\",\"error\":{\"message\":\"Codex settings are locked.\"}}'; exit 1"), CancellationToken.None));
+        Assert.Equal("Codex settings are locked.", refused.Message);
+        var late = await Assert.ThrowsAsync<TimeoutException>(() => EngineProcess.StartAsync(Shell("exec sleep 60"), CancellationToken.None));
+        Assert.Equal("SolriVo could not start its desktop helper in time.", late.Message);
 
         await using var engine = await EngineProcess.StartAsync(EngineProcess.CreateStartInfo(Helper, Fixture()), CancellationToken.None);
         var failed = new TaskCompletionSource<string>();

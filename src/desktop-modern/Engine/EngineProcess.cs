@@ -106,7 +106,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
       try {
         completed = await ready.WaitAsync(timer.Token).ConfigureAwait(false);
       } catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) {
-        await client.DisposeAsync().ConfigureAwait(false);
+        await client.TerminateAsync().ConfigureAwait(false);
         throw new TimeoutException("SolriVo could not start its desktop helper in time.");
       }
       if (completed == client.exited.Task || !client.ready.Task.IsCompletedSuccessfully) {
@@ -124,7 +124,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
             }
           }
         }
-        client.StartupError ??= EngineRuntime.ExplainStartFailure(stderr) ?? (stderr.Contains("legacy mode", StringComparison.OrdinalIgnoreCase) ? "SolriVo cannot use this experimental build in legacy mode." : "The helper closed before SolriVo was ready.");
+        client.StartupError ??= client.startupFailure ?? EngineRuntime.ExplainStartFailure(stderr) ?? (stderr.Contains("legacy mode", StringComparison.OrdinalIgnoreCase) ? "SolriVo cannot use this experimental build in legacy mode." : "The helper closed before SolriVo was ready.");
         throw new InvalidOperationException(client.StartupError!);
       }
       return client;
@@ -340,6 +340,7 @@ internal sealed class EngineProcess : IAsyncDisposable {
       File.Move(temp, destination, true);
       using var extracted = File.OpenRead(destination);
       if (!CryptographicOperations.FixedTimeEquals(hash, SHA256.HashData(extracted))) {
+        extracted.Dispose();
         File.Delete(destination);
         throw new InvalidDataException("The bundled SolriVo helper failed its integrity check.");
       }
