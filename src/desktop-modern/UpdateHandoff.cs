@@ -41,7 +41,7 @@ internal static class UpdateHandoff
         while(!prepared.WaitOne(0))
         {
             if(child.HasExited||DateTime.UtcNow>=deadline||token.IsCancellationRequested){if(!child.HasExited)child.Kill();child.Dispose();throw new IOException("The update runner was not ready. The current application was kept open.");}
-            await Task.Delay(100,token);
+            await Task.Delay(100);
         }
         return child;
     }
