@@ -94,7 +94,7 @@ sealed class NativeTray : IDisposable {
       lastStatus = status;
     }
     RefreshMenu();
-    if (snapshot.Settings.Notifications && previousStableConnection is not null && state is not null && previousStableConnection != state && state == "off" && snapshot.Configuration.State != "restored") {
+    if (snapshot.Settings.Notifications && previousStableConnection is not null && previousStableConnection != state && state == "off" && snapshot.Configuration.State != "restored") {
       icon.BalloonTipTitle = status;
       icon.BalloonTipText = "SolriVo is stopped. Review the configuration status in SolriVo.";
       icon.BalloonTipIcon = ToolTipIcon.Info;

@@ -11,6 +11,8 @@ public class EngineProcessTests
     internal static HostOptions Fixture() =>
         HostOptions.Parse(["--fixture", "--fixture-root", Path.Combine(Path.GetTempPath(), "SolriVoModernFixture-" + Guid.NewGuid().ToString("N"))]);
 
+    private static ProcessStartInfo Shell(string script) => new("/bin/sh", ["-c", script]) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+
     private static JsonElement Empty => JsonDocument.Parse("{}").RootElement.Clone();
 
     private static async Task<T> Eventually<T>(Func<T?> read) where T : class
@@ -52,7 +54,6 @@ public class EngineProcessTests
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => EngineProcess.StartAsync(start, CancellationToken.None));
         Assert.Equal("Unsupported helper option: --unknown", refused.Message);
         // A startup error reply on stdout is what the user is shown; a helper that never gets ready is ended and reported as late.
-        static ProcessStartInfo Shell(string script) => new("/bin/sh", ["-c", script]) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         refused = await Assert.ThrowsAsync<InvalidOperationException>(() => EngineProcess.StartAsync(Shell("echo '{\"version\":1,\"requestId\":\"startup\",\"error\":{\"message\":\"Codex settings are locked.\"}}'; exit 1"), CancellationToken.None));
         Assert.Equal("Codex settings are locked.", refused.Message);
         var late = await Assert.ThrowsAsync<TimeoutException>(() => EngineProcess.StartAsync(Shell("exec sleep 60"), CancellationToken.None));
@@ -73,13 +74,7 @@ public class EngineProcessTests
     [Fact]
     public async Task BrokenOrVanishedHelperFailsItsRequestsAtOnce()
     {
-        static ProcessStartInfo Helper(string script)
-        {
-            var start = new ProcessStartInfo("/bin/sh") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add("-c");
-            start.ArgumentList.Add("echo '{\"version\":1,\"event\":\"ready\",\"protocolVersion\":1}'; " + script);
-            return start;
-        }
+        static ProcessStartInfo Helper(string script) => Shell("echo '{\"version\":1,\"event\":\"ready\",\"protocolVersion\":1}'; " + script);
         // The helper ends while a request waits for its answer.
         await using (var ended = await EngineProcess.StartAsync(Helper("read line; exit 3"), CancellationToken.None))
             await Assert.ThrowsAsync<InvalidOperationException>(() => ended.SendAsync("snapshot", Empty, "1", CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
